@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using JetBrains.Annotations;
 
 // ReSharper disable once CheckNamespace
 namespace LVFix.Annotations
@@ -65,6 +66,11 @@ namespace LVFix.Annotations
 
     [AttributeUsage(AttributeTargets.Parameter)]
     public sealed class AspMvcModelTypeAttribute : Attribute
+    {
+    }
+
+    [AttributeUsage(AttributeTargets.Parameter)]
+    public class PathReferenceAttribute : Attribute
     {
     }
 

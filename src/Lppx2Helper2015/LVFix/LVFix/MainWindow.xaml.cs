@@ -3,6 +3,7 @@ namespace LVFix
     #region
 
     using Annotations;
+    using JetBrains.Annotations;
     using System;
     using System.Collections.ObjectModel;
     using System.ComponentModel;
