@@ -131,14 +131,21 @@ namespace Lppx2Helper
         		enumMoniker.Reset();
         		var monikers = new IMoniker[1];
         		var celtFetched = System.IntPtr.Zero;
+        		var isFound = false;
         		CreateBindCtx(0, out bindCtx);
         		while (enumMoniker.Next(1, monikers, celtFetched) == 0)
         		{
         			string displayName;
         			monikers[0].GetDisplayName(bindCtx, null, out displayName);
         			if (string.Compare(sObject, displayName, true) == 0)
+        			{
+        				isFound = true;
         				break;
+        			}
         		}
+
+        		if (!isFound)
+        			return null;
 
         		pprot.GetObject(monikers[0], out secureObject);
         		csApplication = (Application)GetApplicationFromSecureObject(secureObject);
