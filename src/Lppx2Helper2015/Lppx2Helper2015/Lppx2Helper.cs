@@ -60,7 +60,7 @@ namespace Lppx2Helper
         
 		public static Application GetApplication()
         {
-            return GetApplication((string)null);
+            return GetApplication(null);
         }
 
 		public static Application GetApplication(bool findAutomaticaly)
@@ -148,7 +148,7 @@ namespace Lppx2Helper
         			return null;
 
         		pprot.GetObject(monikers[0], out secureObject);
-        		csApplication = (Application)GetApplicationFromSecureObject(secureObject);
+        		csApplication = GetApplicationFromSecureObject(secureObject);
         		if (csApplication != null)
         			return csApplication;
 		    }
