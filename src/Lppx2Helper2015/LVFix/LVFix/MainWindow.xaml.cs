@@ -25,7 +25,7 @@ namespace LVFix
     public partial class MainWindow : INotifyPropertyChanged
 	{
 		private const string Gs1FunctionName = "GS1AIdata(";
-		private string _defaultPath = string.Empty;
+		private string _directoryPath = string.Empty;
 		private readonly LabelManager2.Application _lvApp;
         private bool _isLookInSubfolders;
 			
@@ -41,13 +41,13 @@ namespace LVFix
 		{
 			get
 			{
-				return _defaultPath;
+				return _directoryPath;
 			}
 			set
 			{
-				if (_defaultPath != value)
+				if (_directoryPath != value)
 				{
-					_defaultPath = value;
+					_directoryPath = value;
 					OnPropertyChanged("DirectoryPath");
 				}
 			}
@@ -85,7 +85,7 @@ namespace LVFix
                 return;
 
             // Prevent invoke the FindButton automatically after changing of path  
-            if (_defaultPath == folderBrowserDialog.SelectedPath)
+            if (_directoryPath == folderBrowserDialog.SelectedPath)
                 return;
             DirectoryPath = folderBrowserDialog.SelectedPath;
             SetEnableForFixButton(false);
@@ -100,14 +100,14 @@ namespace LVFix
 				_labelsNamesCollection = new ObservableCollection<LabelStruct>();
 
 			var defaultExtension = '*' + _lvApp.Documents.DefaultExt;
-			string[] labelsShortName;
+			string[] labelsFullNames;
 			
 			try
 			{
 				if(!IsLookInSubfolder) 
-                    labelsShortName = Directory.GetFiles(DirectoryPath, defaultExtension);
+                    labelsFullNames = Directory.GetFiles(DirectoryPath, defaultExtension);
 				else
-                    labelsShortName = Directory.GetFiles(DirectoryPath, defaultExtension, SearchOption.AllDirectories);
+                    labelsFullNames = Directory.GetFiles(DirectoryPath, defaultExtension, SearchOption.AllDirectories);
 			}
 			catch (Exception)
 			{
@@ -115,14 +115,14 @@ namespace LVFix
 				return;
 			}
 
-			if (labelsShortName == null) 
+			if (labelsFullNames == null) 
 				return;
 			
 			_labelsNamesCollection.Clear();
 
 			double index = 0;
-			ProgressBarMax = labelsShortName.Count();
-			foreach (var labelName in labelsShortName)
+			ProgressBarMax = labelsFullNames.Count();
+			foreach (var labelName in labelsFullNames)
 			{
 				if (FindErrorsInLabelAndFix(labelName))
 					_labelsNamesCollection.Add(new LabelStruct
